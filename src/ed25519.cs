@@ -89,7 +89,8 @@ static class Ed25519
     static bool Equal(BigInteger[] p, BigInteger[] q) =>
         Mod(p[0] * q[2] - q[0] * p[2]).IsZero && Mod(p[1] * q[2] - q[1] * p[2]).IsZero;
 
-    static BigInteger Le(ReadOnlySpan<byte> b) => new(b, isUnsigned: true, isBigEndian: false);
+    // Little-endian bytes; the zero byte keeps the value positive.
+    static BigInteger Le(ReadOnlySpan<byte> b) => new([.. b, 0]);
 
     static BigInteger[]? Decompress(ReadOnlySpan<byte> s)
     {
