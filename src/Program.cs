@@ -9,6 +9,10 @@ internal static class Program
             Log.Write("Unbehandelt: " + e.ExceptionObject);
         string bas = Paths.BaseDir();
         Log.Base = bas;
+        // Another patch server signs with its own key; unset, the built-in values stay.
+        Cfg.Host = Environment.GetEnvironmentVariable("PELMENEX_HOST") ?? Cfg.Host;
+        if (int.TryParse(Environment.GetEnvironmentVariable("PELMENEX_HTTP_PORT"), out int port)) Cfg.HttpPort = port;
+        Cfg.PublicKey = Environment.GetEnvironmentVariable("PELMENEX_PUBLIC_KEY") ?? Cfg.PublicKey;
 
         // Ein Patcher je Ordner.
         if (!Instance.Acquire(bas))
