@@ -266,6 +266,48 @@ sealed class MainForm : Form, IUi
             | TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
     }
 
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        var g = e.Graphics;
+        // Opaque: nothing was erased, so every pixel is painted here.
+        g.Clear(Bg);
+        Draw(g, bg, 0, 0);
+        if (eyes.Count > 0) Draw(g, eyes[eyeI], eyePos.X, eyePos.Y);
+        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        foreach (var m in embers)
+        {
+            // P cycles each ember through the colours, bright to dim and back.
+            var c = emberBrush[(int)Math.Round((Math.Sin(m.P) + 1) / 2 * (emberBrush.Length - 1))];
+            g.FillEllipse(c, (float)(m.X - m.R), (float)(m.Y - m.R), (float)(2 * m.R), (float)(2 * m.R));
+        }
+        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
+
+        // The bar fills up to barFrac; the rest is covered.
+        int fx = bx0 + (int)((bx1 - bx0) * Math.Max(0, Math.Min(1, barFrac))), bh = by1 - by0;
+        var fire = Image("bar_fire");
+        if (fx > bx0)
+        {
+            if (fire is not null) g.DrawImage(fire, new Rectangle(bx0, by0, fx - bx0, bh),
+                new Rectangle(0, 0, Math.Min(fx - bx0, fire.Width), fire.Height), GraphicsUnit.Pixel);
+            else using (var fill = new SolidBrush(CopperL)) g.FillRectangle(fill, bx0, by0, fx - bx0, bh);
+        }
+        g.FillRectangle(barCover, fx, by0, bx1 - fx, bh);
+        g.DrawRectangle(barLine, bx0, by0, bx1 - bx0, bh);
+        Txt(g, stText, fSt, stColor, bx0, by0 - 16, TextFormatFlags.Left);
+        Txt(g, spText, fSp, Muted, bx1, by0 - 16, TextFormatFlags.Right);
+        Txt(g, verText, fVer, Dim, W - 16, 16, TextFormatFlags.Right);
+
+        foreach (var b in order)
+        {
+            // Images are normal, hover, disabled.
+            var img = b.Imgs.Length < 3 ? null : !b.On ? b.Imgs[2] : b.Hover ? b.Imgs[1] : b.Imgs[0];
+            if (img is not null) Draw(g, img, b.Box.X, b.Box.Y);
+            else using (var pen = new Pen(!b.On ? Dim : b.Hover ? CopperL : Muted)) g.DrawRectangle(pen, b.Box);
+            var c = !b.On ? Dim : b.Primary && img is not null ? Dark : b.Hover ? CopperL : TextC;
+            Txt(g, b.Label, b.Font, c, b.Cx, b.Cy, TextFormatFlags.HorizontalCenter);
+        }
+    }
+
     void Pump()
     {
         while (q.TryDequeue(out var act))
