@@ -104,7 +104,7 @@ static readonly Dictionary<string, string[]> Txt = new()
 	["hu"] = new[] { "Fájlok ellenőrzése …", "Frissítés letöltése: %s (%d/%d)", "A Taltevel naprakész.", "JÁTÉK", "BEÁLLÍTÁSOK", "WEBOLDAL",
 		"A frissítési szerver nem érhető el. Próbáld újra később.",
 		"Érvénytelen frissítési adatok. Próbáld újra később.",
-		"Zárd be a Taroxot, hogy a frissítés települhessen.",
+		"Zárd be a Taltevelt, hogy a frissítés települhessen.",
 		"Sikertelen letöltés. Próbáld újra.", "ÚJRA",
 		"Fájlok ellenőrzése … %d %%", "Megszakadt a kapcsolat. Új próbálkozás %d/%d …",
 		"Kevés a tárhely: %.1f GB szükséges.",
