@@ -16,7 +16,7 @@ sealed class PatchServer : IDisposable
     public readonly Dictionary<string, byte[]> Files = new();
     public readonly List<string> Requests = new();   // path and Range of each file request
     public int Port;
-    public bool BadSignature;
+    public bool BadSignature, IgnoreRange;
 
     public PatchServer()
     {
@@ -62,7 +62,7 @@ sealed class PatchServer : IDisposable
             try { c = http.GetContext(); } catch { return; }
             using var r = c.Response;
             string path = Uri.UnescapeDataString(c.Request.Url!.AbsolutePath);
-            string? range = c.Request.Headers["Range"];
+            string? range = IgnoreRange ? null : c.Request.Headers["Range"];
             if (path.StartsWith("/patch/files/")) lock (Requests) Requests.Add(path + " " + range);
             if (!Files.TryGetValue(path, out var data)) { r.StatusCode = 404; continue; }
             long from = range is null ? 0 : long.Parse(range.Substring(6).TrimEnd('-'));

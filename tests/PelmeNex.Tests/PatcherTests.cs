@@ -69,14 +69,36 @@ public class PatcherTests : IDisposable
     }
 
     [Fact]
-    public void KeepsAnExistingKEntry()
+    public void StartsOverWhenTheServerIgnoresTheRange()
+    {
+        server.IgnoreRange = true;
+        server.Serve("", ("big.bin", big));
+        File.WriteAllBytes(Path.Combine(dir, "big.bin." + PatchServer.Sha(big).Substring(0, 12) + ".part"), big.Take(100_000).ToArray());
+        Run();
+        Assert.Equal(big, File.ReadAllBytes(Path.Combine(dir, "big.bin")));
+    }
+
+    [Fact]
+    public void KeepsAnExistingKEntryOnlyWhileKIsSet()
     {
         File.WriteAllText(Path.Combine(dir, "user.cfg"), "mine");
-        server.Files["/patch/files/user.cfg"] = small;
-        server.List("", ("user.cfg", small.Length, PatchServer.Sha(small), ", \"k\": 1"));
+        File.WriteAllText(Path.Combine(dir, "other.cfg"), "mine");
+        server.Files["/patch/files/user.cfg"] = server.Files["/patch/files/other.cfg"] = small;
+        server.List("", ("user.cfg", small.Length, PatchServer.Sha(small), ", \"k\": 1"),
+            ("other.cfg", small.Length, PatchServer.Sha(small), ", \"k\": 0"));
         Run();
-        Assert.Equal(0, FileRequests());
+        Assert.Equal(1, FileRequests());
         Assert.Equal("mine", File.ReadAllText(Path.Combine(dir, "user.cfg")));
+        Assert.Equal(small, File.ReadAllBytes(Path.Combine(dir, "other.cfg")));
+    }
+
+    [Fact]
+    public void NeverSwapsInAFileWithTheWrongChecksum()
+    {
+        server.Serve("", ("a.txt", small));
+        server.Files["/patch/files/a.txt"] = "jello"u8.ToArray();
+        Assert.Equal(Texts.L[9], Fail());
+        Assert.False(File.Exists(Path.Combine(dir, "a.txt")));
     }
 
     [Fact]
