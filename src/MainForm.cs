@@ -316,8 +316,9 @@ sealed class MainForm : Form, IUi
             try { act(); } catch (Exception e) { Log.Write("Fenster: " + e); }
         }
         // net is 0 while idle. Once more than 4 s pass without FileProgress, the speed text is
-        // replaced.
-        if (net != 0 && Clock.Now - net > 4) spText = L[15];
+        // replaced. net is read once, since the worker may set it to 0 in between.
+        var n = net;
+        if (n != 0 && Clock.Now - n > 4) spText = L[15];
     }
 
     // IUi: Callable from any thread; work is delivered through a queue.

@@ -142,7 +142,11 @@ internal sealed class SettingsForm : Form
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) timer.Dispose();
+        if (disposing)
+        {
+            timer.Dispose();
+            foreach (var d in new IDisposable?[] { fText, fSmall, fTitle, fSub, fBtn, back, fire, btn, btnH }.Concat(eyes)) d?.Dispose();
+        }
         base.Dispose(disposing);
     }
 
