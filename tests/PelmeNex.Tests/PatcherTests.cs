@@ -26,6 +26,8 @@ public class PatcherTests : IDisposable
 
     Patcher Run() { var p = new Patcher(new RecordingUi(), dir); p.Run(); return p; }
     string Fail() => Assert.Throws<PatchError>(() => Run()).Message;
+    // A part left by an earlier run: big.bin's first n bytes, named after its hash.
+    void WritePart(int n) => File.WriteAllBytes(Path.Combine(dir, "big.bin." + PatchServer.Sha(big).Substring(0, 12) + ".part"), big.Take(n).ToArray());
     int FileRequests() { lock (server.Requests) { int n = server.Requests.Count; server.Requests.Clear(); return n; } }
 
     [Fact]
@@ -62,7 +64,7 @@ public class PatcherTests : IDisposable
     public void ResumesAPartWithARangeRequest()
     {
         server.Serve("", ("big.bin", big));
-        File.WriteAllBytes(Path.Combine(dir, "big.bin." + PatchServer.Sha(big).Substring(0, 12) + ".part"), big.Take(100_000).ToArray());
+        WritePart(100_000);
         Run();
         Assert.Equal(["/patch/files/big.bin bytes=100000-"], server.Requests);
         Assert.Equal(big, File.ReadAllBytes(Path.Combine(dir, "big.bin")));
@@ -73,7 +75,7 @@ public class PatcherTests : IDisposable
     {
         server.IgnoreRange = true;
         server.Serve("", ("big.bin", big));
-        File.WriteAllBytes(Path.Combine(dir, "big.bin." + PatchServer.Sha(big).Substring(0, 12) + ".part"), big.Take(100_000).ToArray());
+        WritePart(100_000);
         Run();
         Assert.Equal(big, File.ReadAllBytes(Path.Combine(dir, "big.bin")));
     }
