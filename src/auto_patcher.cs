@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace PelmeNex;
 
