@@ -44,7 +44,7 @@ sealed class Conn
         UseProxy = false, AllowAutoRedirect = false,
         AutomaticDecompression = DecompressionMethods.None, UseCookies = false,
         ConnectTimeout = TimeSpan.FromSeconds(Cfg.Timeout),
-        PooledConnectionIdleTimeout = TimeSpan.FromSeconds(10),
+        PooledConnectionIdleTimeout = TimeSpan.FromSeconds(Cfg.IdleMax),
         MaxConnectionsPerServer = 1,   // eine TCP-Verbindung
     }) { Timeout = Timeout.InfiniteTimeSpan };   // eigener Per-Request-Watchdog
 
@@ -74,11 +74,11 @@ sealed class Conn
         {
             try
             {
-                if (client != null && Clock.Now - Used > 10) Close();   // Idle > 10 s
+                if (client != null && Clock.Now - Used > Cfg.IdleMax) Close();
                 client ??= Make();
                 string scheme = UseHttps ? "https://" : "http://";
                 using var req = new HttpRequestMessage(HttpMethod.Get, scheme + Cfg.Host + (UseHttps ? "" : ":" + Cfg.HttpPort) + path);
-                req.Headers.TryAddWithoutValidation("User-Agent", "PelmeNex/2");
+                req.Headers.TryAddWithoutValidation("User-Agent", Cfg.UserAgent);
                 if (offset > 0) req.Headers.Range = new RangeHeaderValue(offset, null);   // Resume ab offset
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(Cfg.Timeout*2));   // Watchdog über Header + Status
                 var r = client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token).GetAwaiter().GetResult();
@@ -106,7 +106,7 @@ sealed class Conn
         for (int a = 0; a < 3; a++)
         {
             using var r = Get(path, 0, 4);
-            try { var ms = new MemoryStream(); var buf = new byte[65536]; int got;
+            try { var ms = new MemoryStream(); var buf = new byte[Cfg.Chunk]; int got;
                 while ((got = r.Read(buf, buf.Length)) > 0) ms.Write(buf, 0, got);
                 Used = Clock.Now; return ms.ToArray(); }
             catch (Exception e) when (IsNet(e)) { Close(); last = Describe(e); }

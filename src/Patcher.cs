@@ -78,8 +78,8 @@ internal sealed class Patcher
             {
                 // The time query differs per request, so an intermediate cache cannot hand back an
                 // older list or signature.
-                raw = conn.Fetch("/patch/manifest.json?t=" + (long)Clock.Unix);
-                sigRaw = conn.Fetch("/patch/manifest.sig?t=" + (long)Clock.Unix);
+                raw = conn.Fetch(Cfg.PatchPath + "manifest.json?t=" + (long)Clock.Unix);
+                sigRaw = conn.Fetch(Cfg.PatchPath + "manifest.sig?t=" + (long)Clock.Unix);
             }
             catch (Exception e) when (e is NetError || e is Stale)
             {
@@ -217,7 +217,7 @@ internal sealed class Patcher
     // ---------------------------------------------------------------
     public void Run()
     {
-        Log.Write("Start PelmeNex/2 (C# 3.0) in " + bas);
+        Log.Write("Start " + Cfg.UserAgent + " (" + Cfg.Build + ") in " + bas);
 
         Paths.Remove(Path.Combine(bas, "config.exe"));
         // Only Stale starts another round with a fresh list. Any other exception leaves Run at
@@ -612,7 +612,7 @@ internal sealed class Patcher
             CleanParts(full, part);
             Show(n, count, name);
             var state = Resume(part, f);
-            string url = "/patch/files/" + Paths.Quote(f.P);
+            string url = Cfg.PatchPath + "files/" + Paths.Quote(f.P);
             int tries = 0;
             int mismatch = 0;
             while (true)
@@ -630,14 +630,14 @@ internal sealed class Patcher
                         ui.Idle();
                         // A failed attempt that still brought at least 1 MiB resets the count, so
                         // only stalled attempts add up to the limit of 9.
-                        if (state.Got - before >= 1048576)
+                        if (state.Got - before >= Cfg.ProgressReset)
                         {
                             tries = 0;
                         }
 
                         tries++;
                         Log.Write(f.P + " bei " + state.Got + "/" + f.S + ": " + e.Message + " (Versuch " + tries + ")");
-                        if (tries >= 9)
+                        if (tries >= Cfg.MaxTries)
                         {
                             throw new PatchError(L[6]);
                         }
@@ -648,7 +648,7 @@ internal sealed class Patcher
                             Conn.Fallback("Downloadabbrueche");
                         }
 
-                        ui.Status(Texts.Fmt(L[12], tries, 8), false);
+                        ui.Status(Texts.Fmt(L[12], tries, Cfg.MaxTries - 1), false);
                         // The pause doubles per attempt (2, 4, 8 … s) up to Cfg.BackoffMax.
                         Clock.Sleep(Math.Min(Cfg.BackoffMax, Math.Pow(2, tries)));
                         Show(n, count, name);
@@ -811,7 +811,7 @@ internal sealed class Patcher
         double lastChk = t0;
         long start = st.Got;
         long chkGot = st.Got;
-        var buf = new byte[1 << 16];
+        var buf = new byte[Cfg.Chunk];
         using (var dst = new FileStream(part, mode, FileAccess.Write, FileShare.Read))
         {
             while (st.Got < size)
@@ -820,7 +820,7 @@ internal sealed class Patcher
                 try
                 {
                     // Reads are capped at the remaining size, so the part never grows beyond S.
-                    n = resp.Read(buf, (int)Math.Min(1 << 16, size - st.Got));
+                    n = resp.Read(buf, (int)Math.Min(Cfg.Chunk, size - st.Got));
                 }
                 catch (Exception e) when (Conn.IsNet(e))
                 {

@@ -126,7 +126,7 @@ internal sealed class SettingsForm : Form
         {
             if (eyes.Count == 0) return;
             // Ease in and out: the head turns, holds, and turns back.
-            int k = (int)Math.Round((0.5 - 0.5 * Math.Cos(Clock.Unix * 2 * Math.PI / 3.2))
+            int k = (int)Math.Round((0.5 - 0.5 * Math.Cos(Clock.Unix * 2 * Math.PI / Cfg.EyePeriod))
                                     * (eyes.Count - 1));
             // Only the eye rectangle is repainted, and only when the frame changes.
             if (k != eyeI) { eyeI = k; Invalidate(new Rectangle(eyePos, eyes[0].Size)); }
