@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -779,8 +780,7 @@ internal sealed class Patcher
                 }
 
                 st.H.Dispose();
-                st.H = System.Security.Cryptography.IncrementalHash.CreateHash(
-                    System.Security.Cryptography.HashAlgorithmName.SHA256);
+                st.H = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 st.Got = 0;
                 File.Create(part).Dispose();
                 throw new NetError("Content-Range passt nicht");
@@ -800,8 +800,7 @@ internal sealed class Patcher
             }
 
             st.H.Dispose();
-            st.H = System.Security.Cryptography.IncrementalHash.CreateHash(
-                System.Security.Cryptography.HashAlgorithmName.SHA256);
+            st.H = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             st.Got = 0;
             mode = FileMode.Create;
         }

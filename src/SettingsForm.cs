@@ -207,11 +207,11 @@ internal sealed class SettingsForm : Form
             PaintBar(g, b);
         foreach (var k in knobs)
         {
-            var img = hover == (object)k ? btnH : btn;
+            var img = hover == k ? btnH : btn;
             if (img != null) g.DrawImage(img, k.Box);
             else using (var pen = new Pen(Copper)) g.DrawRectangle(pen,
                      Rectangle.Inflate(k.Box, -14, -14));
-            Txt(g, k.Label, fBtn, hover == (object)k ? Color.White : Bone, k.Box.X,
+            Txt(g, k.Label, fBtn, hover == k ? Color.White : Bone, k.Box.X,
                 k.Box.Y + k.Box.Height / 2, TextFormatFlags.HorizontalCenter, k.Box.Width);
         }
         // The open list is painted last so it covers the controls below it.
@@ -221,7 +221,7 @@ internal sealed class SettingsForm : Form
     void PaintDrop(Graphics g, Drop d)
     {
         Txt(g, d.Label, fText, Bone, Lx, d.Box.Y + 14);
-        bool on = hover == (object)d || open == (object)d;
+        bool on = hover == d || open == d;
         using (var b = new SolidBrush(on ? FieldH : Field)) g.FillRectangle(b, d.Box);
         using (var p = new Pen(on ? CopperL : Copper)) g.DrawRectangle(p, d.Box);
         // 30 px is left clear on the right for the arrow.
@@ -271,8 +271,8 @@ internal sealed class SettingsForm : Form
     void PaintTick(Graphics g, Tick c)
     {
         var cb = new Rectangle(c.Box.X, c.Box.Y + 3, 16, 16);
-        using (var b = new SolidBrush(hover == (object)c ? FieldH : Field)) g.FillRectangle(b, cb);
-        using (var p = new Pen(hover == (object)c ? CopperL : Copper)) g.DrawRectangle(p, cb);
+        using (var b = new SolidBrush(hover == c ? FieldH : Field)) g.FillRectangle(b, cb);
+        using (var p = new Pen(hover == c ? CopperL : Copper)) g.DrawRectangle(p, cb);
         if (c.On) Diamond(g, cb.X + 8, cb.Y + 8, 5, CopperL);
         Txt(g, c.Label, fText, Bone, c.Box.X + 26, c.Box.Y + 11);
     }
@@ -295,8 +295,7 @@ internal sealed class SettingsForm : Form
             else using (var fill = new SolidBrush(Copper)) g.FillRectangle(fill, x0, cy - 3, knob, 6);
         }
         using (var edge = new Pen(Color.FromArgb(120, Copper))) g.DrawRectangle(edge, track);
-        int kx = x0 + knob, ky = cy;
-        Diamond(g, kx, ky, hover == (object)b || drag == (object)b ? 9 : 7, CopperL);
+        Diamond(g, x0 + knob, cy, hover == b || drag == b ? 9 : 7, CopperL);
         Txt(g, b.Value.ToString(), fText, CopperL, b.Box.Right + 8, cy,
             TextFormatFlags.Right, 28);
     }
