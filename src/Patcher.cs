@@ -702,9 +702,9 @@ internal sealed class Patcher
 
     private static void CleanParts(string full, string keep)
     {
-        string base_ = Path.GetDirectoryName(full)!;
+        string dir = Path.GetDirectoryName(full)!;
         string pre = Path.GetFileName(full) + ".";
-        foreach (var ent in Directory.EnumerateFileSystemEntries(base_))
+        foreach (var ent in Directory.EnumerateFileSystemEntries(dir))
         {
             var nm = Path.GetFileName(ent);
             if (nm.StartsWith(pre, StringComparison.Ordinal)
