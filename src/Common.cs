@@ -93,7 +93,7 @@ static class Paths
     public static string Sha256(string path, Action<int>? tick = null)
     {
         using var h = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, Cfg.Chunk);
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 << 10);
         // Reads 1 MiB at a time; tick receives the byte count of each read.
         var buf = new byte[1 << 20];
         int n;
